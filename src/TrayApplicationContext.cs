@@ -533,7 +533,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         int count = _state.TrayBadgeCount(roomId);
         _trayIcon.Icon = TrayIconFactory.Get(count);
         // A count of 0 shows the nobody-waiting text instead of a count of zero.
-        _trayIcon.Text = count == 0
+        _trayIcon.Text = _state.Pairing == null ? Strings.Tray_StatusNotPaired
+            : count == 0
             ? Strings.Tray_StatusNobodyWaiting
             : Strings.Tray_StatusWaitingCount(count);
         if (_popup.Visible) _popup.RebuildUi();

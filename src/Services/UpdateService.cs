@@ -121,7 +121,7 @@ public sealed class UpdateService
     /// Hand the verified pending package to Velopack. The actual executable
     /// switch happens after this process exits.
     /// </summary>
-    public bool TryPrepareApply(bool restart)
+    public bool TryPrepareApply(bool silentRestart)
     {
         var manager = _manager;
         var readyToApply = Volatile.Read(ref _readyToApply);
@@ -133,7 +133,7 @@ public sealed class UpdateService
 
         try
         {
-            manager.WaitExitThenApplyUpdates(readyToApply, silent: true, restart: restart);
+            manager.WaitExitThenApplyUpdates(readyToApply, silent: true, restart: silentRestart);
             return true;
         }
         catch

@@ -14,7 +14,7 @@ internal static class Dpi
     /// At 144 DPI the factor is 1.5, so S(16) gives 24 and U(24) gives 16; rounding means S then U
     /// may not return the exact starting value.
     /// </summary>
-    public static float Factor(this Control c) => c.DeviceDpi / (float)BaseDpi;
+    public static float Factor(this Control c) => c.DeviceDpiOrDefault() / (float)BaseDpi;
 
     /// <summary>base-96 value → device pixels</summary>
     public static int S(this Control c, int value) => (int)Math.Round(value * c.Factor());

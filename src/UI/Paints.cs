@@ -41,7 +41,8 @@ public static class Paints
         string text,
         Color color,
         Color? textColor = null,
-        bool prominent = false)
+        bool prominent = false,
+        bool bold = false)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         // A prominent chip is a full pill (radius is half the height); others use a fixed 9 px
@@ -51,7 +52,7 @@ public static class Paints
         // theme (56 vs 40 alpha).
         using (var fill = new SolidBrush(prominent ? color : Color.FromArgb(Theme.IsDark ? 56 : 40, color)))
             g.FillPath(fill, path);
-        TextRenderer.DrawText(g, text, Theme.SmallFont, rect, textColor ?? color,
+        TextRenderer.DrawText(g, text, bold ? Theme.SmallBoldFont : Theme.SmallFont, rect, textColor ?? color,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 

@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using RalvoLio.Shared.Models;
-using RalvoLio.Windows.Localization;
 
 namespace RalvoLio.Windows.UI;
 
