@@ -180,5 +180,10 @@ public sealed partial class PopupForm : Form
     // The views come from their own files.
     private void BuildWelcome() => Add(new Label { Text = Strings.Setup_ThisComputer, AutoSize = false, Height = this.S(40) });
     private void BuildSignIn() => Add(new Label { Text = Strings.SignIn_ThisComputer, AutoSize = false, Height = this.S(40) });
-    private void BuildStation() => Add(new Label { Text = _state.Office.Name, AutoSize = false, Height = this.S(40) });
+    private void BuildStation()
+    {
+        Add(new Label { Text = _state.Office.Name, AutoSize = false, Height = this.S(40) });
+        Add(BuildQueueTabs());
+        Add(BuildComposeCard());
+    }
 }

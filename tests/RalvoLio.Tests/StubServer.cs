@@ -18,15 +18,19 @@ public sealed class StubServer : IDisposable
 
     public string Url { get; }
 
-    public StubServer()
+    public StubServer() : this(RepoRoot()) { }
+
+    /// <summary>The checkout this file was compiled from, wherever the test build was put.</summary>
+    private static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
+
+    private StubServer(string root)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "RalvoLio.sln"))) root = Path.GetDirectoryName(root)!;
         var dll = Directory.GetFiles(Path.Combine(root, "stubs", "Server", "bin"), "RalvoLio.StubServer.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
         _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}")
