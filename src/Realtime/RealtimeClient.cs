@@ -83,6 +83,9 @@ public sealed class RealtimeClient : IDisposable
             try { await Task.Delay(RetryDelay, stop).ConfigureAwait(false); }
             catch (OperationCanceledException) { }
         }
+        // After a plain Stop only: a newer Start reports its own states, which this must not follow.
+        lock (_gate)
+            if (_run != null) return;
         ConnectionChanged?.Invoke(RealtimeConnectionState.Disconnected);
     }
 

@@ -3,7 +3,8 @@
 // (one office, its departments, members, rooms and signal types): pairing claims with QR PNGs, pairing
 // codes, device tokens, sign-in tickets, device state, signals, crash reports, and the SignalR hub at
 // /hubs/device that pushes each change to the office's connected devices. What a phone or the admin
-// console would do comes through the /stub/ endpoints at the bottom (no auth). Nothing is persisted.
+// console would do comes through the /stub/ endpoints at the bottom (no auth). Nothing is persisted but
+// the paired devices, and those only with `--state <file>`.
 // Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
@@ -15,6 +16,13 @@ builder.Services.AddSingleton(new Store(Path.Combine(AppContext.BaseDirectory, "
 var app = builder.Build();
 var store = app.Services.GetRequiredService<Store>();
 var hub = app.Services.GetRequiredService<IHubContext<DeviceHub>>();
+// With `--state <file>` the paired devices outlive a restart, as on the real server: read at start, written
+// when the server stops, so a stopped and restarted server takes its devices' tokens again.
+if (app.Configuration["state"] is { Length: > 0 } statePath)
+{
+    store.LoadDevices(statePath);
+    app.Lifetime.ApplicationStopping.Register(() => { lock (store) store.SaveDevices(statePath); });
+}
 var office = hub.Clients.Group(store.OfficeGroup);
 IClientProxy DeviceGroup(string deviceId) => hub.Clients.Group("dev:" + deviceId);
 static IResult Err(int status, string code) => Results.Json(new { error = code }, statusCode: status);

@@ -101,6 +101,16 @@ public sealed class Store
         return false;
     }
 
+    /// <summary>Reads the devices (by token) that <see cref="SaveDevices"/> wrote, when the file exists.</summary>
+    public void LoadDevices(string path)
+    {
+        if (!File.Exists(path)) return;
+        foreach (var (token, device) in JsonSerializer.Deserialize<Dictionary<string, Device>>(File.ReadAllText(path), JsonSerializerOptions.Web)!)
+            Devices[token] = device;
+    }
+
+    public void SaveDevices(string path) => File.WriteAllText(path, JsonSerializer.Serialize(Devices, JsonSerializerOptions.Web));
+
     public Device? ByToken(string? token) => token != null && Devices.TryGetValue(token, out var d) ? d : null;
 
     public string? TokenOfDevice(string deviceId) => Devices.FirstOrDefault(kv => kv.Value.Id == deviceId).Key;
