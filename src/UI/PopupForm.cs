@@ -37,8 +37,11 @@ public sealed partial class PopupForm : Form
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
         ClientSize = this.Sz(380, 560);
+        _content.Padding = this.Pad(16, 12, 16, 12);
         Controls.Add(_content);
         ApplyChrome();
+        _signInTimer.Tick += (_, _) => TickSignIn();
+        _signInTimer.Start();
     }
 
     public event Action? QuitRequested;
@@ -89,7 +92,11 @@ public sealed partial class PopupForm : Form
     {
         _settings.OpenAsWindow = asWindow;
         _settings.Save();
+        // The border change recreates the form's handle; Mono then leaves the old child windows on
+        // screen, so the view sits outside the form meanwhile.
+        Controls.Remove(_content);
         WindowMode = asWindow;
+        Controls.Add(_content);
         if (Visible) ShowNearTray();
     }
 
@@ -134,8 +141,18 @@ public sealed partial class PopupForm : Form
         var old = _content.Controls.Cast<Control>().ToList();
         _content.Controls.Clear();
         foreach (var control in old) control.Dispose();
-        if (_state.Pairing == null) BuildWelcome();
-        else if (_state.NeedsSignIn) BuildSignIn();
+        var view = _state.Pairing == null ? View.Welcome : _state.NeedsSignIn ? View.SignIn : View.Station;
+        // The settings pane stays open across rebuilds, but only over the station.
+        if (view != View.Station) _settingsOpen = false;
+        // The unlinked notice lasts until the welcome step is left; a sign-in code only while it is shown.
+        if (view != View.Welcome) _showUnlinkedNotice = false;
+        if (view != View.SignIn) DropSignInTicket();
+        _view = view;
+        CrashReporter.Instance.Screen = _settingsOpen ? "settings"
+            : view == View.Welcome ? "onboarding" : view == View.SignIn ? "pairing" : "queue";
+        if (_settingsOpen) BuildSettings();
+        else if (view == View.Welcome) BuildWelcome();
+        else if (view == View.SignIn) BuildSignIn();
         else BuildStation();
         _content.ResumeLayout(true);
         ResumeLayout(true);
@@ -177,13 +194,26 @@ public sealed partial class PopupForm : Form
         return control;
     }
 
-    // The views come from their own files.
-    private void BuildWelcome() => Add(new Label { Text = Strings.Setup_ThisComputer, AutoSize = false, Height = this.S(40) });
-    private void BuildSignIn() => Add(new Label { Text = Strings.SignIn_ThisComputer, AutoSize = false, Height = this.S(40) });
-    private void BuildStation()
+    /// <summary>
+    /// The room this station stands in: a room computer's own room, or in shared mode the room the
+    /// signed-in member confirmed (while still active); otherwise null.
+    /// </summary>
+    private string? CurrentRoomId()
     {
-        Add(new Label { Text = _state.Office.Name, AutoSize = false, Height = this.S(40) });
-        Add(BuildQueueTabs());
-        Add(BuildComposeCard());
+        if (_state.IsRoomMode) return _state.Pairing?.RoomId;
+        if (!_state.IsSharedMode) return null;
+        return _settings.ConfirmedFlexibleRoom(_state.SignedInMemberId, _state.ActiveRooms().Select(r => r.Id));
     }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _signInTimer.Dispose();
+            _ticketImage?.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
+    // The views are in PopupForm.Views.cs, the queue tabs and compose card in their own files.
 }
