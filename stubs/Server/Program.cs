@@ -99,17 +99,15 @@ app.MapPost("/api/device/sign-out", async (HttpContext ctx) =>
     return Results.NoContent();
 });
 
-app.MapDelete("/api/device", async (HttpContext ctx) =>
+// The device unpairs itself, so it is told by this answer, not by a revoked push.
+app.MapDelete("/api/device", (HttpContext ctx) =>
 {
-    Device? d;
     lock (store)
     {
         var token = DeviceHub.TokenOf(ctx);
-        d = store.ByToken(token);
-        if (d is null) return unauthorized;
+        if (store.ByToken(token) is null) return unauthorized;
         store.Devices.Remove(token!);
     }
-    await DeviceGroup(d.Id).SendAsync("revoked");
     return Results.NoContent();
 });
 
