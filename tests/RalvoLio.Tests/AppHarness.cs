@@ -7,22 +7,28 @@ namespace RalvoLio.Tests;
 
 /// <summary>
 /// Gives each test its own app folder (the app's files live under ApplicationData, which Mono
-/// takes from XDG_CONFIG_HOME) and reads the app's private parts the way a user would see them.
+/// takes from XDG_CONFIG_HOME) and, for the test's length, a WinForms context on its thread, so
+/// the app's posted work runs on the UI thread as under Application.Run. It also reads the app's
+/// private parts the way a user would see them.
 /// </summary>
 public sealed class AppHome : IDisposable
 {
+    private readonly SynchronizationContext? _testContext = SynchronizationContext.Current;
+
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "ralvolio-test-" + Guid.NewGuid().ToString("N"));
 
     public AppHome()
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
     }
 
     public string AppDir => TokenStore.AppDataDir;
 
     public void Dispose()
     {
+        SynchronizationContext.SetSynchronizationContext(_testContext);
         try { Directory.Delete(Root, true); } catch { }
     }
 
