@@ -9,7 +9,7 @@ namespace RalvoLio.Windows.Services;
 /// </summary>
 public sealed class SetupQrPrewarmer : IDisposable
 {
-    private static readonly string DefaultServer = ApiClient.DefaultServer;
+    private static string DefaultServer => ApiClient.DefaultServer;
 
     private readonly ApiClient _api = new(DefaultServer);
     private readonly System.Windows.Forms.Timer _timer;

@@ -14,7 +14,7 @@ namespace RalvoLio.Windows.UI;
 /// </summary>
 public sealed class PairForm : Form
 {
-    private static readonly string DefaultServer = ApiClient.DefaultServer;
+    private static string DefaultServer => ApiClient.DefaultServer;
     private const int FormWidth = 380;
     private const int FieldWidth = 348;
     private const int QrSize = 240;

@@ -12,7 +12,6 @@ public class ComposeTests(StubServer server)
     [Fact]
     public void RoomComputerSendsASignalToAMemberAndItLandsInSent()
     {
-        using var ui = new UiThread();
         using var home = new AppHome();
         using var context = StartPaired("room", "room_hyg1", out var popup, out var state);
         var list = Wait(() => Find<GroupedCheckList>(popup) is { Items.Count: > 0 } l ? l : null);
@@ -44,7 +43,6 @@ public class ComposeTests(StubServer server)
     [Fact]
     public void SharedComputerSendsOnlyOnceARoomIsConfirmed()
     {
-        using var ui = new UiThread();
         using var home = new AppHome();
         using var context = StartPaired("shared", null, out var popup, out var state, out var token);
         // Once connected, the phone approves this computer's sign-in.
@@ -147,17 +145,4 @@ public class ComposeTests(StubServer server)
 
     private int SignalCount(string token) =>
         server.Call("GET", "/api/device/state", null, token)!.Value.GetProperty("signals").GetArrayLength();
-
-    /// <summary>
-    /// For one test, the test thread is the app's UI thread with its WinForms context, as under
-    /// Application.Run (xunit's own would run the app's posts on pool threads).
-    /// </summary>
-    private sealed class UiThread : IDisposable
-    {
-        private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
-
-        public UiThread() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-
-        public void Dispose() => SynchronizationContext.SetSynchronizationContext(_previous);
-    }
 }

@@ -65,8 +65,7 @@ public class PairingTests(StubServer server)
         {
             if (id != null) server.Call("PATCH", "/api/signals/" + id, new { action = "cancel" }, gomez);
         }
-        Assert.True(AppHome.PumpUntil(() => state.Signals.All(s => s.Id != id)));
-        Assert.Same(TrayIconFactory.Get(before), tray.Icon);
+        Assert.True(AppHome.PumpUntil(() => state.Signals.All(s => s.Id != id) && tray.Icon == TrayIconFactory.Get(before)));
     }
 
     /// <summary>

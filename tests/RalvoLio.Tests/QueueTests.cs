@@ -16,9 +16,6 @@ public class QueueTests(StubServer server)
     public void PushedSignalShowsInReceivedAndItsDoneClickClearsItOnTheServer()
     {
         using var home = new AppHome();
-        // As under Application.Run: the tray posts its UI work to this thread's message loop.
-        var testContext = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var paired = server.Call("POST", "/stub/pair/devices", new { role = "member", memberId = "mem_lee" })!.Value;
         TokenStore.SaveToken(paired.GetProperty("deviceToken").GetString()!);
         TokenStore.SaveConfig(new PairingConfig
@@ -62,7 +59,6 @@ public class QueueTests(StubServer server)
         finally
         {
             popup.Hide();
-            SynchronizationContext.SetSynchronizationContext(testContext);
             try { if (id != null) server.Call("PATCH", "/api/signals/" + id, new { action = "done" }, gomez); }
             catch (HttpRequestException) { } // already cleared
         }

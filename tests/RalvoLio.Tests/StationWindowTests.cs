@@ -11,9 +11,6 @@ public class StationWindowTests(StubServer server)
     /// <summary>The app as Program starts it, with its window open; paired as a shared computer when a device is given.</summary>
     private static (TrayApplicationContext App, AppState State, PopupForm Popup) Start(string? token = null, string? deviceId = null)
     {
-        // The app posts to the UI thread's queue, as under Application.Run. xunit's own context would count
-        // each post as pending work and wait for it after the test, when nothing runs that queue any more.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         if (token != null)
         {
             TokenStore.SaveToken(token);

@@ -16,7 +16,6 @@ public class UnpairTests(StubServer server)
     [Fact]
     public void UnpairFromTheTrayMenuRevokesTheDeviceOnOkOnly()
     {
-        using var ui = new UiQueue();
         using var home = new AppHome();
         var (token, _) = Pair("member", "mem_lee");
         using var context = Start(out var state);
@@ -54,7 +53,6 @@ public class UnpairTests(StubServer server)
     [Fact]
     public void DeviceRevokedByTheAdminReturnsToWelcomeWithTheUnlinkedNotice()
     {
-        using var ui = new UiQueue();
         using var home = new AppHome();
         var (_, deviceId) = Pair("shared");
         using var context = Start(out var state);
@@ -100,7 +98,6 @@ public class UnpairTests(StubServer server)
     [InlineData("member", "mem_lee", false)] // a member pairing keeps its credential
     public void SignInRecordedInAnotherBootIsDroppedOnStart(string role, string? memberId, bool signedOut)
     {
-        using var ui = new UiQueue();
         using var home = new AppHome();
         var (token, deviceId) = Pair(role, memberId);
         var ticket = _server.Call("POST", "/api/device/sign-in/requests", token: token)!.Value.GetProperty("ticket").GetString();
@@ -121,7 +118,6 @@ public class UnpairTests(StubServer server)
     [Fact]
     public void RefusedConnectRechecksTheTokenAtMostEvery10Seconds()
     {
-        using var ui = new UiQueue();
         using var home = new AppHome();
         // A token the server does not know: every connect is refused, and a re-check answers 401.
         TokenStore.SaveToken("unknown-token");
@@ -205,10 +201,4 @@ public class UnpairTests(StubServer server)
     }
 
     /// <summary>Runs the tray's posts on this thread's WinForms queue, as under Application.Run, until disposed.</summary>
-    private sealed class UiQueue : IDisposable
-    {
-        private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
-        public UiQueue() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        public void Dispose() => SynchronizationContext.SetSynchronizationContext(_previous);
-    }
 }
