@@ -155,7 +155,17 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public static event OnActivated OnActivated
         {
-            add { lock (Gate) { CaptureUi(); _onActivated += value; } }
+            // The app subscribes on its UI thread, before any WinForms context is installed there (Application.Run
+            // comes later), so one is made for that thread here; toasts shown from other threads then post to it.
+            add
+            {
+                lock (Gate)
+                {
+                    _ui ??= SynchronizationContext.Current as WindowsFormsSynchronizationContext
+                        ?? new WindowsFormsSynchronizationContext();
+                    _onActivated += value;
+                }
+            }
             remove { lock (Gate) _onActivated -= value; }
         }
 
