@@ -11,12 +11,6 @@ public sealed class AboutForm : Form
     private const int FormWidth = 360, ContentWidth = 328, LabelWidth = 140;
 
     private const string Separator = "  ·  ";
-    private static readonly (Func<string> Text, string Url)[] Legal =
-    [
-        (() => Strings.Legal_TermsOfService, "https://app.example/terms"),
-        (() => Strings.Legal_PrivacyPolicy, "https://app.example/privacy"),
-        (() => Strings.Legal_Eula, "https://app.example/eula"),
-    ];
 
     public AboutForm(AppState state)
     {
@@ -52,13 +46,13 @@ public sealed class AboutForm : Form
         // One link label: "Terms · Privacy · License", each part opening its page.
         var links = new LinkLabel
         {
-            Text = string.Join(Separator, Legal.Select(l => l.Text())),
+            Text = string.Join(Separator, LegalLinks.Pages.Select(l => l.Text())),
             Font = Theme.SmallFont, ForeColor = Theme.InkFaint, LinkColor = Theme.InkSoft,
             ActiveLinkColor = Theme.Ink, BackColor = Theme.Background,
             AutoSize = false, Location = this.Pt(16, y), Size = this.Sz(ContentWidth, 34),
         };
         var start = 0;
-        foreach (var (text, url) in Legal)
+        foreach (var (text, url) in LegalLinks.Pages)
         {
             var part = text();
             links.Links.Add(start, part.Length, url);

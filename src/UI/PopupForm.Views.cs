@@ -9,13 +9,6 @@ public sealed partial class PopupForm
 {
     private enum View { Welcome, SignIn, Station }
 
-    private static readonly (Func<string> Text, string Url)[] LegalPages =
-    [
-        (() => Strings.Legal_TermsOfService, "https://app.example/terms"),
-        (() => Strings.Legal_PrivacyPolicy, "https://app.example/privacy"),
-        (() => Strings.Legal_Eula, "https://app.example/eula"),
-    ];
-
     private View _view;
     private bool _settingsOpen;
     private string? _updateText;
@@ -300,7 +293,7 @@ public sealed partial class PopupForm
 
         AddText(Strings.Settings_SectionAbout, Theme.SmallBoldFont, Theme.InkSoft, 2);
         AddText(Strings.About_Version(UpdateService.CurrentVersion), Theme.LabelFont, Theme.Ink, 2);
-        AddRow(24, LegalPages.Select(page =>
+        AddRow(24, LegalLinks.Pages.Select(page =>
         {
             var link = new LinkLabel { Text = page.Text(), Font = Theme.SmallFont, LinkColor = Theme.InkSoft, AutoSize = true };
             link.LinkClicked += (_, _) => LegalLinks.Open(page.Url);
