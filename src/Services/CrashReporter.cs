@@ -128,7 +128,8 @@ public sealed class CrashReporter
         finally { _flush.Release(); }
     }
 
-    private void Record(string kind, Exception error)
+    /// <summary>What the handlers record: the report, composed once and saved as the pending file.</summary>
+    internal void Record(string kind, Exception error)
     {
         try
         {

@@ -37,12 +37,14 @@ public static class CrashScrub
     }
 
     /// <summary>Starts a new session for the source: both its current set and its session bank
-    /// become exactly these texts.</summary>
+    /// become exactly these texts; the old ones were on screen in this process, so they retire.</summary>
     public static void ReplaceSessionUserTexts(string source, IEnumerable<string?> texts)
     {
         var set = Clean(texts);
         lock (Gate)
         {
+            foreach (var old in new[] { Current, Session })
+                if (old.TryGetValue(source, out var bank)) Retired.UnionWith(bank);
             Current[source] = set;
             Session[source] = new HashSet<string>(set, StringComparer.Ordinal);
         }
