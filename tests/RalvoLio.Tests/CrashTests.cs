@@ -20,13 +20,7 @@ public class CrashTests(StubServer server)
     public void UiThreadCrashWithANoteOnScreenIsAskedAboutNextStartAndSentWithoutTheNote()
     {
         using var home = new AppHome();
-        var paired = server.Call("POST", "/stub/pair/devices", new { role = "room", roomId = "room_op1" })!.Value;
-        TokenStore.SaveToken(paired.GetProperty("deviceToken").GetString()!);
-        TokenStore.SaveConfig(new PairingConfig
-        {
-            BaseUrl = server.Url, Role = "room", RoomId = "room_op1",
-            DeviceId = paired.GetProperty("device").GetProperty("id").GetString()!,
-        });
+        server.PairApp("room", "room_op1");
         var gomez = server.DeviceToken("member", null, "mem_gomez");
         var note = $"Mr Delacroix {Guid.NewGuid():N} latex allergy";
         string? signalId = null;

@@ -36,13 +36,7 @@ public class PairingTests(StubServer server)
     public void APushedSignalChangesTheStateAndTheTrayBadgeOfAPairedStation()
     {
         using var home = new AppHome();
-        var paired = server.Call("POST", "/stub/pair/devices", new { role = "room", roomId = "room_op1" })!.Value;
-        TokenStore.SaveToken(paired.GetProperty("deviceToken").GetString()!);
-        TokenStore.SaveConfig(new PairingConfig
-        {
-            BaseUrl = server.Url, Role = "room", RoomId = "room_op1",
-            DeviceId = paired.GetProperty("device").GetProperty("id").GetString()!,
-        });
+        server.PairApp("room", "room_op1");
         using var context = new TrayApplicationContext(LocalSettings.Load(out _), false, new UpdateService());
         var state = AppHome.Field<AppState>(context, "_state");
         var tray = AppHome.Field<NotifyIcon>(context, "_trayIcon");

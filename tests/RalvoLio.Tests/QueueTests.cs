@@ -16,13 +16,7 @@ public class QueueTests(StubServer server)
     public void PushedSignalShowsInReceivedAndItsDoneClickClearsItOnTheServer()
     {
         using var home = new AppHome();
-        var paired = server.Call("POST", "/stub/pair/devices", new { role = "member", memberId = "mem_lee" })!.Value;
-        TokenStore.SaveToken(paired.GetProperty("deviceToken").GetString()!);
-        TokenStore.SaveConfig(new PairingConfig
-        {
-            BaseUrl = server.Url, Role = "member", MemberId = "mem_lee",
-            DeviceId = paired.GetProperty("device").GetProperty("id").GetString()!,
-        });
+        server.PairApp("member", memberId: "mem_lee");
         using var context = new TrayApplicationContext(LocalSettings.Load(out _), false, new UpdateService());
         var state = AppHome.Field<AppState>(context, "_state");
         var popup = AppHome.Field<PopupForm>(context, "_popup");

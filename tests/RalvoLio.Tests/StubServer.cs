@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using RalvoLio.Windows.Services;
 
 namespace RalvoLio.Tests;
 
@@ -68,6 +69,17 @@ public sealed class StubServer : IDisposable
     /// <summary>A new device paired straight on the server, e.g. another room sending signals.</summary>
     public string DeviceToken(string role, string? roomId = null, string? memberId = null) =>
         Call("POST", "/stub/pair/devices", new { role, roomId, memberId })!.Value.GetProperty("deviceToken").GetString()!;
+
+    /// <summary>Pairs the app of the current AppHome as a new device, saved as the pairing window saves it.</summary>
+    public (string Token, string DeviceId) PairApp(string role, string? roomId = null, string? memberId = null)
+    {
+        var answer = Call("POST", "/stub/pair/devices", new { role, roomId, memberId })!.Value;
+        var token = answer.GetProperty("deviceToken").GetString()!;
+        var deviceId = answer.GetProperty("device").GetProperty("id").GetString()!;
+        TokenStore.SaveToken(token);
+        TokenStore.SaveConfig(new PairingConfig { BaseUrl = Url, Role = role, RoomId = roomId, MemberId = memberId, DeviceId = deviceId });
+        return (token, deviceId);
+    }
 
     public void Dispose()
     {

@@ -126,13 +126,7 @@ public class ToastTests(StubServer server)
     /// <summary>A device paired on the server, started as a paired computer starts.</summary>
     private TrayApplicationContext Start(string role, string? roomId, string? memberId, out AppState state)
     {
-        var paired = server.Call("POST", "/stub/pair/devices", new { role, roomId, memberId })!.Value;
-        TokenStore.SaveToken(paired.GetProperty("deviceToken").GetString()!);
-        TokenStore.SaveConfig(new PairingConfig
-        {
-            BaseUrl = server.Url, Role = role, RoomId = roomId, MemberId = memberId,
-            DeviceId = paired.GetProperty("device").GetProperty("id").GetString()!,
-        });
+        server.PairApp(role, roomId, memberId);
         var context = new TrayApplicationContext(LocalSettings.Load(out _), false, new UpdateService());
         var s = state = AppHome.Field<AppState>(context, "_state");
         Assert.True(AppHome.PumpUntil(() => s.Members.Count > 0));

@@ -17,7 +17,7 @@ public class UnpairTests(StubServer server)
     public void UnpairFromTheTrayMenuRevokesTheDeviceOnOkOnly()
     {
         using var home = new AppHome();
-        var (token, _) = Pair("member", "mem_lee");
+        var (token, _) = _server.PairApp("member", memberId: "mem_lee");
         using var context = Start(out var state);
         var tray = AppHome.Field<NotifyIcon>(context, "_trayIcon");
         var unpair = tray.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == Strings.Tray_Unpair);
@@ -54,7 +54,7 @@ public class UnpairTests(StubServer server)
     public void DeviceRevokedByTheAdminReturnsToWelcomeWithTheUnlinkedNotice()
     {
         using var home = new AppHome();
-        var (_, deviceId) = Pair("shared");
+        var (_, deviceId) = _server.PairApp("shared");
         using var context = Start(out var state);
 
         _server.Call("POST", $"/stub/devices/{deviceId}/revoke");
@@ -99,7 +99,7 @@ public class UnpairTests(StubServer server)
     public void SignInRecordedInAnotherBootIsDroppedOnStart(string role, string? memberId, bool signedOut)
     {
         using var home = new AppHome();
-        var (token, deviceId) = Pair(role, memberId);
+        var (token, deviceId) = _server.PairApp(role, memberId: memberId);
         var ticket = _server.Call("POST", "/api/device/sign-in/requests", token: token)!.Value.GetProperty("ticket").GetString();
         _server.Call("POST", "/stub/sign-in/approve", new { ticket, memberId = "mem_gomez" });
         var recorded = LocalSettings.Load(out _);
@@ -137,20 +137,6 @@ public class UnpairTests(StubServer server)
         lastRevalidate.SetValue(context, DateTime.UtcNow.AddSeconds(-11));
         Assert.True(AppHome.PumpUntil(() => state.Pairing == null));
         Assert.True(refusals >= 2);
-    }
-
-    /// <summary>A new device on the server, saved here as the pairing window saves it.</summary>
-    private (string Token, string DeviceId) Pair(string role, string? memberId = null)
-    {
-        var answer = _server.Call("POST", "/stub/pair/devices", new { role, memberId })!.Value;
-        var token = answer.GetProperty("deviceToken").GetString()!;
-        var deviceId = answer.GetProperty("device").GetProperty("id").GetString()!;
-        TokenStore.SaveToken(token);
-        TokenStore.SaveConfig(new PairingConfig
-        {
-            BaseUrl = _server.Url, Role = role, MemberId = memberId, OfficeName = "BrightSmile", DeviceId = deviceId,
-        });
-        return (token, deviceId);
     }
 
     /// <summary>Starts the app as Program does and waits for its first snapshot.</summary>
