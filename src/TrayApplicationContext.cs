@@ -147,7 +147,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             startupItem.Checked = StartupService.IsEnabled();
             pairItem.Visible = _state.ShowTrayPair;
             unpairItem.Visible = _state.ShowTrayUnpair;
-            pairingSeparator.Visible = pairItem.Visible || unpairItem.Visible;
+            pairingSeparator.Visible = pairItem.Available || unpairItem.Available;
         };
         _popup.SetDesktopMenu(menu);
 
