@@ -60,7 +60,7 @@ public sealed class UpdateService
             var mgr = new Velopack.UpdateManager(
                 FeedRoot + "/" + _runtime);
             // When the app is not installed, the manager stays null, and every public entry
-            // returns before reaching Velopack or reports Unavailable.
+            // returns early or reports Unavailable.
             _manager = mgr.IsInstalled ? mgr : null;
         }
         catch
@@ -93,12 +93,12 @@ public sealed class UpdateService
     /// </summary>
     public void ServerAnnounced(string publishedVersion)
     {
-        if (string.IsNullOrWhiteSpace(publishedVersion)) return;
+        if (_manager == null || string.IsNullOrWhiteSpace(publishedVersion)) return;
         if (!IsNewerThanCurrent(publishedVersion)) return; // downgrade guard
         AnnouncedVersion = publishedVersion;
-        // The announced version is recorded even when a package is already verified, or when the
-        // app is not installed, but no (second) download starts.
-        if (_manager == null || HasReadyUpdate) return;
+        // The announced version is recorded even when a package is already verified, but no second
+        // download starts.
+        if (HasReadyUpdate) return;
         _ = Task.Run(() => CheckAndDownloadAsync(notifyWhenReady: true));
     }
 

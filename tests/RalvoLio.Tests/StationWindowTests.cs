@@ -155,8 +155,6 @@ public class StationWindowTests(StubServer server)
 
             Find<RoundedButton>(popup, Strings.Update_CheckForUpdates).PerformClick();
             Assert.True(AppHome.PumpUntil(() => Shows(popup, Strings.Update_Unavailable)));
-            server.Call("POST", "/stub/release", new { version = "9.9.9" });
-            Assert.True(AppHome.PumpUntil(() => Shows(popup, Strings.Update_Available("9.9.9"))));
 
             Find<RoundedButton>(popup, Strings.Common_Done).PerformClick();
             Assert.True(AppHome.PumpUntil(() => CrashReporter.Instance.Screen == "queue"));

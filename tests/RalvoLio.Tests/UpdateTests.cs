@@ -27,13 +27,6 @@ public class UpdateTests
         using var context = new TrayApplicationContext(settings, false, updates);
         var popup = AppHome.Field<PopupForm>(context, "_popup");
         Assert.Equal(Strings.Update_Unavailable, await popup.CheckForUpdatesHandler!());
-
-        // A server-announced release counts only when newer than this build.
-        updates.ServerAnnounced(UpdateService.CurrentVersion);
-        Assert.Null(updates.AnnouncedVersion);
-        var newer = string.Format("{0}.{1}.{3}", Parts());
-        updates.ServerAnnounced(newer);
-        Assert.Equal(newer, updates.AnnouncedVersion);
     }
 
     /// <summary>The current version's parts, then patch + 1, major + 1, major - 1.</summary>
