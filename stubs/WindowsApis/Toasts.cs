@@ -1,7 +1,8 @@
 // Stand-in for Microsoft.Toolkit.Uwp.Notifications (the Windows notification centre), which needs WinRT.
 // Show writes one line to standard output and puts the toast up as a small topmost window at the bottom
 // right of the primary screen; a click on one of its buttons raises ToastNotificationManagerCompat.OnActivated
-// with that button's arguments. Sound is not played, only named in the printed line.
+// with that button's arguments; a click on its text closes it, raising nothing. Sound is not played, only
+// named in the printed line.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -247,7 +248,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                 // Stacks above the toasts already up.
                 foreach (var t in Open.Where(t => t.Window != null)) bottom = Math.Min(bottom, t.Window!.Top - 8);
             }
-            var form = new ToastForm(toast, i => Activate(toast, i));
+            var form = new ToastForm(toast, i => Activate(toast, i), () => Close(t => t == toast));
             form.Location = new Point(area.Right - form.Width - 12, bottom - form.Height);
             toast.Window = form;
             form.Show();
@@ -256,7 +257,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
     internal sealed class ToastForm : Form
     {
-        public ToastForm(ShownToast toast, Action<int> click)
+        public ToastForm(ShownToast toast, Action<int> click, Action dismiss)
         {
             FormBorderStyle = FormBorderStyle.None;
             TopMost = true;
@@ -273,6 +274,8 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                     Text = toast.Lines[i], AutoEllipsis = true, Left = 12, Top = y, Width = Width - 24, Height = 22,
                     Font = i == 0 ? new Font(Font, FontStyle.Bold) : Font,
                 };
+                // As a banner is dismissed with a click, a click on the text closes the toast.
+                label.Click += (_, _) => dismiss();
                 Controls.Add(label);
                 y += label.Height + 2;
             }
