@@ -37,7 +37,7 @@ public sealed class AboutForm : Form
         {
             var office = string.IsNullOrEmpty(state.Office.Name) ? pairing.OfficeName : state.Office.Name;
             AddRow(ref y, Strings.Label_Office, office);
-            if (state.IsRoomMode) AddRow(ref y, Strings.Label_RoomComputer, pairing.RoomName);
+            if (state.IsRoomMode) AddRow(ref y, Strings.Label_RoomComputer, state.RoomById(pairing.RoomId ?? "")?.Name ?? pairing.RoomName);
             else if (state.IsSharedMode) AddRow(ref y, Strings.Label_FlexibleWorkstation, null);
             else if (state.IsMemberMode) AddRow(ref y, Strings.Label_Member, pairing.MemberName);
             y += 8;

@@ -7,6 +7,8 @@ public sealed partial class PopupForm
 {
     // The choice outlives RebuildUi, which disposes and rebuilds the whole view on every change.
     private string? _composeTypeId;
+    /// <summary>On a member's own computer, the room the signal is for.</summary>
+    private string? _composeRoomId;
     private readonly HashSet<string> _composeRecipients = [];
     private string _composeNote = "";
     private string? _composeError;
@@ -20,6 +22,23 @@ public sealed partial class PopupForm
         {
             new Label { Text = Strings.Compose_Title, Font = Theme.HeadingFont, ForeColor = Theme.Ink, Height = this.S(28) },
         };
+
+        // A member's own computer stands in no room of its own: the signal's room is picked here.
+        if (_state.IsMemberMode)
+        {
+            var rooms = _state.ActiveRooms();
+            rows.Add(new Label { Text = Strings.Label_PickRoomSidebar, Font = Theme.SmallBoldFont, ForeColor = Theme.InkSoft, Height = this.S(22) });
+            var roomBox = new ThemedComboBox();
+            foreach (var room in rooms) roomBox.Items.Add(room.Name);
+            roomBox.SelectedIndex = rooms.FindIndex(r => r.Id == _composeRoomId);
+            roomBox.SelectedIndexChanged += (_, _) =>
+            {
+                _composeRoomId = roomBox.SelectedIndex >= 0 ? rooms[roomBox.SelectedIndex].Id : null;
+                // The notice before sending goes once a room is picked.
+                Later(RebuildUi);
+            };
+            rows.Add(roomBox);
+        }
 
         // Signal type.
         var types = _state.ActiveTypes();
@@ -78,7 +97,7 @@ public sealed partial class PopupForm
         // What stands in the way of sending, then send. A room confirmed since answers "pick a room first".
         var roomId = CurrentRoomId();
         if (roomId is not null && _composeError == Strings.Error_PickRoomFirst) _composeError = null;
-        var notice = _composeError ?? (_state.IsSharedMode && roomId is null ? Strings.Flexible_ChooseBeforeSending : null);
+        var notice = _composeError ?? ((_state.IsSharedMode || _state.IsMemberMode) && roomId is null ? Strings.Flexible_ChooseBeforeSending : null);
         if (notice is not null)
             rows.Add(new Label
             {

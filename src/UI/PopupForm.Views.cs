@@ -48,7 +48,7 @@ public sealed partial class PopupForm
 
     private void BuildSignIn()
     {
-        var place = _state.IsRoomMode ? _state.Pairing?.RoomName ?? OfficeName() : OfficeName();
+        var place = _state.IsRoomMode ? RoomName() ?? OfficeName() : OfficeName();
         AddText(Strings.SignIn_ToStation(place), Theme.TitleFont, Theme.Ink, 4);
         AddText(Strings.SignIn_ScanToSignIn, Theme.LabelFont, Theme.InkSoft, 8);
         var box = new Panel { Height = this.S(228), Width = ViewWidth() };
@@ -171,7 +171,7 @@ public sealed partial class PopupForm
                 Size = new Size(TextRenderer.MeasureText(chipText, Theme.ChipFont).Width + this.S(16), this.S(20)),
             });
         }
-        if (_state.IsRoomMode) header.Add(NewLabel(_state.Pairing?.RoomName ?? "", Theme.LabelFont, Theme.InkSoft));
+        if (_state.IsRoomMode) header.Add(NewLabel(RoomName() ?? "", Theme.LabelFont, Theme.InkSoft));
         var headerRow = AddRow(34, header.ToArray());
         settings.Location = new Point(headerRow.Width - settings.Width, (headerRow.Height - settings.Height) / 2);
         settings.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -302,7 +302,7 @@ public sealed partial class PopupForm
 
         AddText(Strings.Settings_SectionDevice, Theme.SmallBoldFont, Theme.InkSoft, 2);
         AddText($"{Strings.Label_Office}: {OfficeName()}", Theme.LabelFont, Theme.Ink, 2);
-        var role = _state.IsRoomMode ? $"{Strings.Label_RoomComputer}: {_state.Pairing?.RoomName}"
+        var role = _state.IsRoomMode ? $"{Strings.Label_RoomComputer}: {RoomName()}"
             : _state.IsSharedMode ? Strings.Label_FlexibleWorkstation
             : $"{Strings.Label_Member}: {_state.Pairing?.MemberName}";
         AddText(role, Theme.LabelFont, Theme.Ink, 6);
@@ -326,6 +326,9 @@ public sealed partial class PopupForm
 
     private string OfficeName() =>
         string.IsNullOrEmpty(_state.Office.Name) ? _state.Pairing?.OfficeName ?? "" : _state.Office.Name;
+
+    /// <summary>A room computer's room as the server now names it, else as saved at pairing.</summary>
+    private string? RoomName() => _state.RoomById(_state.Pairing?.RoomId ?? "")?.Name ?? _state.Pairing?.RoomName;
 
     /// <summary>Runs after the current event, so a click may rebuild the view that holds its control.</summary>
     private void Later(Action action) => BeginInvoke(action);

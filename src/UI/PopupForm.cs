@@ -21,6 +21,7 @@ public sealed partial class PopupForm : Form
     private bool _showUnlinkedNotice;
     private RealtimeConnectionState _connection = RealtimeConnectionState.Connecting;
     private bool _subscriptionLapsed;
+    private (View View, bool Settings) _shownView;
 
     public PopupForm(Func<ApiClient?> apiProvider, AppState state, LocalSettings settings,
         Func<SetupQrPrewarmer?> qrPrewarmerProvider)
@@ -138,6 +139,9 @@ public sealed partial class PopupForm : Form
         if (IsDisposed) return;
         SuspendLayout();
         _content.SuspendLayout();
+        // Read before the view is cleared, which scrolls it back to the top.
+        var scroll = -_content.AutoScrollPosition.Y;
+        BackColor = Theme.Background;
         var old = _content.Controls.Cast<Control>().ToList();
         _content.Controls.Clear();
         foreach (var control in old) control.Dispose();
@@ -156,6 +160,9 @@ public sealed partial class PopupForm : Form
         else BuildStation();
         _content.ResumeLayout(true);
         ResumeLayout(true);
+        // The same view keeps its scroll position across rebuilds; another view starts at the top.
+        if (_shownView == (view, _settingsOpen)) _content.AutoScrollPosition = new Point(0, scroll);
+        _shownView = (view, _settingsOpen);
     }
 
     private void ApplyChrome()
@@ -195,12 +202,14 @@ public sealed partial class PopupForm : Form
     }
 
     /// <summary>
-    /// The room this station stands in: a room computer's own room, or in shared mode the room the
-    /// signed-in member confirmed (while still active); otherwise null.
+    /// The room this station stands in: a room computer's own room, on a member's computer the room
+    /// picked in the compose card, or in shared mode the room the signed-in member confirmed (each
+    /// while still active); otherwise null.
     /// </summary>
     private string? CurrentRoomId()
     {
         if (_state.IsRoomMode) return _state.Pairing?.RoomId;
+        if (_state.IsMemberMode) return _state.ActiveRooms().Any(r => r.Id == _composeRoomId) ? _composeRoomId : null;
         if (!_state.IsSharedMode) return null;
         return _settings.ConfirmedFlexibleRoom(_state.SignedInMemberId, _state.ActiveRooms().Select(r => r.Id));
     }

@@ -70,6 +70,43 @@ public class ComposeTests(StubServer server)
         popup.Hide();
     }
 
+    [Fact]
+    public void MemberComputerSendsForTheRoomItPicks()
+    {
+        using var home = new AppHome();
+        using var context = StartPaired("member", null, out var popup, out var state, out var token, memberId: "mem_lee");
+        var list = Wait(() => Find<GroupedCheckList>(popup) is { Items.Count: > 0 } l ? l : null);
+        Assert.Contains(Strings.Flexible_ChooseBeforeSending, AppHome.Texts(popup));
+        var before = SignalCount(token);
+
+        // Before a room is picked: the notice, and nothing is posted.
+        SendButton(popup).PerformClick();
+        Assert.True(AppHome.PumpUntil(() => AppHome.Texts(popup).Contains(Strings.Error_PickRoomFirst)));
+        AppHome.PumpUntil(() => false, 300);
+        Assert.Equal(before, SignalCount(token));
+
+        var rooms = All(popup).OfType<ThemedComboBox>().Single(b => b.Items.Contains("Operatory 2"));
+        rooms.SelectedIndex = rooms.Items.IndexOf("Operatory 2");
+        Assert.True(AppHome.PumpUntil(() => !AppHome.Texts(popup).Contains(Strings.Error_PickRoomFirst)));
+        var free = PickFreeType(popup, state, "room_op2");
+        list = Find<GroupedCheckList>(popup)!;
+        foreach (var name in new[] { "Maria Gomez", "Sam Carter" })
+            list.SetItemChecked(Enumerable.Range(0, list.Items.Count).Single(i => list.Items[i].ToString()!.StartsWith(name)), true);
+        var note = "member send " + Guid.NewGuid().ToString("N");
+        Find<RoundedTextField>(popup)!.Text = note;
+        SendButton(popup).PerformClick();
+
+        Assert.True(AppHome.PumpUntil(() => state.SentQueue().Any(s => s.Note == note)));
+        var onServer = server.Call("GET", "/api/device/state", null, token)!.Value.GetProperty("signals").EnumerateArray()
+            .Single(s => s.GetProperty("note").GetString() == note);
+        Assert.Equal("room_op2", onServer.GetProperty("roomId").GetString());
+        Assert.Equal("mem_lee", onServer.GetProperty("requesterId").GetString());
+        Assert.Equal(free.Id, onServer.GetProperty("typeId").GetString());
+        Assert.Equal(new[] { "mem_gomez", "mem_carter" },
+            onServer.GetProperty("recipientIds").EnumerateArray().Select(r => r.GetString()).OrderByDescending(r => r));
+        popup.Hide();
+    }
+
     [Theory]
     [InlineData(409, "duplicate_active", "Error_DuplicateActive")]
     [InlineData(403, "sign_in_required", "Error_SignInRequired")]
@@ -104,11 +141,10 @@ public class ComposeTests(StubServer server)
         StartPaired(role, roomId, out popup, out state, out _);
 
     /// <summary>Pairs this app folder as a new device and starts the app as Program does.</summary>
-    private TrayApplicationContext StartPaired(string role, string? roomId, out PopupForm popup, out AppState state, out string token)
+    private TrayApplicationContext StartPaired(string role, string? roomId, out PopupForm popup, out AppState state, out string token,
+        string? memberId = null)
     {
-        token = server.DeviceToken(role, roomId);
-        TokenStore.SaveToken(token);
-        TokenStore.SaveConfig(new PairingConfig { BaseUrl = server.Url, Role = role, RoomId = roomId, OfficeName = "Bright Smile Dental" });
+        token = server.PairApp(role, roomId, memberId).Token;
         var settings = LocalSettings.Load(out var fromScratch);
         settings.MigrateDesktopDefaults(fromScratch);
         var context = new TrayApplicationContext(settings, false, new UpdateService());
