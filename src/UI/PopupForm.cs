@@ -139,8 +139,9 @@ public sealed partial class PopupForm : Form
         if (IsDisposed) return;
         SuspendLayout();
         _content.SuspendLayout();
-        // Read before the view is cleared, which scrolls it back to the top.
-        var scroll = -_content.AutoScrollPosition.Y;
+        // Read before the view is cleared, which scrolls it back to the top. (Mono's AutoScrollPosition
+        // also counts the padding, so the scroll bar's value is read.)
+        var scroll = _content.VerticalScroll.Value;
         BackColor = Theme.Background;
         var old = _content.Controls.Cast<Control>().ToList();
         _content.Controls.Clear();

@@ -50,14 +50,7 @@ public class ComposeTests(StubServer server)
         var ticket = server.Call("POST", "/api/device/sign-in/requests", null, token)!.Value.GetProperty("ticket").GetString();
         server.Call("POST", "/stub/sign-in/approve", new { ticket, memberId = "mem_park" });
         Wait(() => state.SignedInMemberId == "mem_park" ? Find<GroupedCheckList>(popup) : null);
-        Assert.Contains(Strings.Flexible_ChooseBeforeSending, AppHome.Texts(popup));
-        var before = SignalCount(token);
-
-        SendButton(popup).PerformClick();
-
-        Assert.True(AppHome.PumpUntil(() => AppHome.Texts(popup).Contains(Strings.Error_PickRoomFirst)));
-        AppHome.PumpUntil(() => false, 300);
-        Assert.Equal(before, SignalCount(token));
+        SendBeforeARoomIsRefused(popup, token);
         Assert.Empty(state.SentQueue());
 
         // Once a room is confirmed, the error goes and the send is for that room.
@@ -76,14 +69,7 @@ public class ComposeTests(StubServer server)
         using var home = new AppHome();
         using var context = StartPaired("member", null, out var popup, out var state, out var token, memberId: "mem_lee");
         var list = Wait(() => Find<GroupedCheckList>(popup) is { Items.Count: > 0 } l ? l : null);
-        Assert.Contains(Strings.Flexible_ChooseBeforeSending, AppHome.Texts(popup));
-        var before = SignalCount(token);
-
-        // Before a room is picked: the notice, and nothing is posted.
-        SendButton(popup).PerformClick();
-        Assert.True(AppHome.PumpUntil(() => AppHome.Texts(popup).Contains(Strings.Error_PickRoomFirst)));
-        AppHome.PumpUntil(() => false, 300);
-        Assert.Equal(before, SignalCount(token));
+        SendBeforeARoomIsRefused(popup, token);
 
         var rooms = All(popup).OfType<ThemedComboBox>().Single(b => b.Items.Contains("Operatory 2"));
         rooms.SelectedIndex = rooms.Items.IndexOf("Operatory 2");
@@ -172,6 +158,17 @@ public class ComposeTests(StubServer server)
 
     private static T? Find<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().Select(c => c as T ?? Find<T>(c)).FirstOrDefault(c => c != null);
+
+    /// <summary>With no room yet: the notice, then Send says to pick a room, and nothing is posted.</summary>
+    private void SendBeforeARoomIsRefused(PopupForm popup, string token)
+    {
+        Assert.Contains(Strings.Flexible_ChooseBeforeSending, AppHome.Texts(popup));
+        var before = SignalCount(token);
+        SendButton(popup).PerformClick();
+        Assert.True(AppHome.PumpUntil(() => AppHome.Texts(popup).Contains(Strings.Error_PickRoomFirst)));
+        AppHome.PumpUntil(() => false, 300);
+        Assert.Equal(before, SignalCount(token));
+    }
 
     private static RoundedButton SendButton(Control root) =>
         All(root).OfType<RoundedButton>().Single(b => b.Text == Strings.Compose_SendSignal);
