@@ -204,7 +204,7 @@ public sealed partial class PopupForm : Form
 
     /// <summary>
     /// The room this station stands in: a room computer's own room, on a member's computer the room
-    /// picked in the compose card, or in shared mode the room the signed-in member confirmed (each
+    /// picked in the compose card, or in shared mode the room the signed-in member confirmed (these two
     /// while still active); otherwise null.
     /// </summary>
     private string? CurrentRoomId()
