@@ -150,6 +150,13 @@ public sealed class RoundedTextField : Control
         base.OnClick(e);
     }
 
+    protected override void OnEnter(EventArgs e)
+    {
+        // Tabbing in lands on this control, not on the editor the placeholder hides: hand it on.
+        BeginEditing();
+        base.OnEnter(e);
+    }
+
     private void BeginEditing()
     {
         // Set before UpdatePlaceholder so the editor becomes visible before it is focused; a

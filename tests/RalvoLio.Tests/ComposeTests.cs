@@ -20,7 +20,12 @@ public class ComposeTests(StubServer server)
         var gomez = Enumerable.Range(0, list.Items.Count).Single(i => list.Items[i].ToString()!.StartsWith("Maria Gomez"));
         list.SetItemChecked(gomez, true);
         var note = "compose job " + Guid.NewGuid().ToString("N");
-        Find<RoundedTextField>(popup)!.Text = note;
+        // Shift+Tab from the list goes back into the empty note field, whose editor takes the keys.
+        list.Focus();
+        popup.SelectNextControl(list, false, true, true, true);
+        var field = Find<RoundedTextField>(popup)!;
+        Assert.True(Find<TextBox>(field)!.Focused);
+        field.Text = note;
         SendButton(popup).PerformClick();
 
         Assert.True(AppHome.PumpUntil(() => state.SentQueue().Any(s => s.Note == note)));
