@@ -33,10 +33,11 @@ public sealed class BleBeaconService : IDisposable
             // The beacon is carried only as a service UUID in the advertisement payload.
             publisher.Advertisement.ServiceUuids.Add(guid);
             publisher.StatusChanged += OnStatusChanged;
-            publisher.Start();
             _publisher = publisher;
             IsAdvertising = true;
             LastError = null;
+            // Started once the state is set, so a status it reports at once, such as an abort, stands.
+            publisher.Start();
             return true;
         }
         catch (Exception ex)
