@@ -19,6 +19,9 @@ public sealed class ThemedComboBox : ComboBox
     protected override void OnDrawItem(DrawItemEventArgs e)
     {
         // Draws the theme background and selection highlight before the text.
+        // The closed box keeps the theme background, as it shows its text in the normal ink.
+        if (!DroppedDown)
+            e = new DrawItemEventArgs(e.Graphics, e.Font, e.Bounds, e.Index, e.State & ~DrawItemState.Selected, ForeColor, BackColor);
         e.DrawBackground();
         if (e.Index >= 0)
         {
