@@ -47,6 +47,8 @@ public sealed class CrashConsentForm : Form
             BackColor = Theme.Card, ForeColor = Theme.InkSoft, BorderStyle = BorderStyle.FixedSingle,
             Visible = false, Location = this.Pt(16, y + 26), Size = this.Sz(contentWidth, 170),
         };
+        // The detail box's own font is released with the window.
+        Disposed += (_, _) => detail.Font.Dispose();
 
         var link = new LinkLabel
         {
