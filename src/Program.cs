@@ -33,7 +33,7 @@ internal static class Program
 
         // RalvoLio is a Windows desktop app, so apply the Windows default once,
         // quietly. After that, the setting follows whatever they toggle.
-        if (!settings.StartupDefaultApplied && (Windows.Services.StartupService.IsEnabled() || Windows.Services.StartupService.SetEnabled(true)))
+        if (!settings.StartupDefaultApplied && (StartupService.IsEnabled() || StartupService.SetEnabled(true)))
         {
             // Set only when startup is already on or turning it on succeeded, so a failed attempt
             // is retried next launch.

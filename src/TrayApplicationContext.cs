@@ -440,7 +440,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             OnUi(PublishAnnouncedUpdate);
             EnforceLoginScopedSignIn(snapshot.Device);
             _settings.SynchronizeFlexibleRoomSession(snapshot.Device.SignedInMemberId,
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(snapshot.Rooms, r => r.Active), r => r.Id));
+                snapshot.Rooms.Where(r => r.Active).Select(r => r.Id));
             _state.ApplySnapshot(snapshot);
             OnUi(StartBleIfConfigured);
         };
@@ -474,7 +474,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _realtime.RoomsUpdated += (r) =>
         {
             _settings.SynchronizeFlexibleRoomSession(_state.SignedInMemberId,
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(r, room => room.Active), room => room.Id));
+                r.Where(room => room.Active).Select(room => room.Id));
             _state.SetRooms(r); OnUi(StartBleIfConfigured);
         };
         _realtime.TypesUpdated += (t) => _state.SetTypes(t);
@@ -514,7 +514,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                 // independent HTTP snapshot mutates state or settings.
                 EnforceLoginScopedSignIn(snapshot.Device);
                 _settings.SynchronizeFlexibleRoomSession(snapshot.Device.SignedInMemberId,
-                    System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(snapshot.Rooms, r => r.Active), r => r.Id));
+                    snapshot.Rooms.Where(r => r.Active).Select(r => r.Id));
                 _state.ApplySnapshot(snapshot);
             }
             catch
