@@ -105,10 +105,10 @@ public sealed class UpdateService
     /// <summary>Strictly greater than the installed version (numeric dotted compare).</summary>
     public static bool IsNewerThanCurrent(string published)
     {
-        int[] P(string v) => v.Split('.')
+        int[] VersionParts(string v) => v.Split('.')
             .Select(p => int.TryParse(p, out var n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
-        var a = P(published);
-        var b = P(CurrentVersion);
+        var a = VersionParts(published);
+        var b = VersionParts(CurrentVersion);
         for (var i = 0; i < 3; i++)
         {
             if (a[i] != b[i]) return a[i] > b[i];
@@ -170,9 +170,9 @@ public sealed class UpdateService
 
             // Resolve the downloaded package path and verify it BEFORE the
             // package may be applied.
-            var locator = VelopackLocator.IsCurrentSet ? VelopackLocator.Current.PackagesDir : null;
+            var packagesDirectory = VelopackLocator.IsCurrentSet ? VelopackLocator.Current.PackagesDir : null;
 
-            if (string.IsNullOrEmpty(locator))
+            if (string.IsNullOrEmpty(packagesDirectory))
             {
                 RejectedReason = "the update could not be located for verification";
                 return CheckResult.Rejected;
@@ -181,7 +181,7 @@ public sealed class UpdateService
             var version = pending.Version.ToString();
 
             var resolution = UpdateSignature.ResolvePendingPackagePath(
-                locator, pending.PackageId, version, pending.Type.ToString(), pending.FileName,
+                packagesDirectory, pending.PackageId, version, pending.Type.ToString(), pending.FileName,
                 _runtime, out var packagePath);
 
             if (!resolution.Ok)
@@ -197,7 +197,7 @@ public sealed class UpdateService
                 RejectedReason = integrity.Reason;
                 // Only a package that fails verification is deleted; an unresolved path leaves the
                 // files alone.
-                TryDelete(locator, packagePath);
+                TryDelete(packagesDirectory, packagePath);
                 return CheckResult.Rejected;
             }
 

@@ -276,8 +276,8 @@ namespace RalvoLio.Windows.Services
             out string packagePath)
         {
             packagePath = "";
-            var product = TryCreatePackageIdentity(version, runtime, out var pending);
-            if (!product.Ok || pending is null) return product;
+            var identityCheck = TryCreatePackageIdentity(version, runtime, out var pending);
+            if (!identityCheck.Ok || pending is null) return identityCheck;
             if (!string.Equals(packageId, ExpectedPackageId, StringComparison.Ordinal))
                 return new Result(false, "the pending update has the wrong package identity");
             if (!string.Equals(assetType, "Full", StringComparison.Ordinal))
@@ -409,8 +409,8 @@ namespace RalvoLio.Windows.Services
             string expectedIconSha256,
             string expectedSplashSha256)
         {
-            var product = TryCreatePackageIdentity(expectedVersion, expectedRuntime, out var expected);
-            if (!product.Ok || expected is null) return product;
+            var identityCheck = TryCreatePackageIdentity(expectedVersion, expectedRuntime, out var expected);
+            if (!identityCheck.Ok || expected is null) return identityCheck;
             // Identity is validated first, so the canonical filename can be derived from a
             // well-formed version.
             if (!File.Exists(nupkgPath)) return new Result(false, "the update package is missing");
@@ -533,8 +533,8 @@ namespace RalvoLio.Windows.Services
                     }
                     // The signature is checked on the extracted copy. That file stays in place
                     // until the finally block deletes the directory.
-                    var u = verifyFile(target);
-                    if (!u.Ok) return u;
+                    var signature = verifyFile(target);
+                    if (!signature.Ok) return signature;
                 }
 
                 return Result.Good;
