@@ -199,10 +199,10 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private void LoadPairingAndConnect()
     {
-        var device = TokenStore.LoadConfig();
+        var config = TokenStore.LoadConfig();
         var token = TokenStore.LoadToken();
         // A config without a token, or a token without a config, is treated as not paired.
-        if (device == null || token == null)
+        if (config == null || token == null)
         {
             AdvanceSession();
             CrashReporter.Instance.Sender = null;
@@ -217,14 +217,14 @@ public sealed class TrayApplicationContext : ApplicationContext
             return;
         }
 
-        _state.Pairing = device;
+        _state.Pairing = config;
         // The generation must advance before NewDeviceClient, which captures it for the client's
         // callbacks.
         AdvanceSession();
-        _api = NewDeviceClient(device.BaseUrl, token);
+        _api = NewDeviceClient(config.BaseUrl, token);
         // Crash reports queued while the station was offline are sent now.
         CrashReporter.Instance.FlushQueueAsync();
-        _realtime.Start(device.BaseUrl, token);
+        _realtime.Start(config.BaseUrl, token);
     }
 
     /// <summary>
@@ -551,20 +551,20 @@ public sealed class TrayApplicationContext : ApplicationContext
             // that room toast.
             if (workstationRoomId == null || signal.RoomId != workstationRoomId) return;
         }
-        var requester = _state.MemberById(effectiveId);
+        var recipient = _state.MemberById(effectiveId);
         if (!signal.InPersonalQueue(
             effectiveId,
-            requester?.OnShift ?? true,
-            requester?.IsProviderDept ?? false)) return;
-        if (requester?.Status == "dnd") return;
+            recipient?.OnShift ?? true,
+            recipient?.IsProviderDept ?? false)) return;
+        if (recipient?.Status == "dnd") return;
         var preferences = _state.EffectiveDesktopToastPreferences();
         if (!preferences.Enabled) return;
         var room = _state.RoomById(signal.RoomId);
         var type = _state.TypeById(signal.TypeId);
-        var member = _state.MemberById(signal.RequesterId);
+        var requester = _state.MemberById(signal.RequesterId);
         _toasts.ShowNewSignal(signal,
             room?.Name ?? Strings.Fallback_Room,
-            Strings.SignalTypeLabel(type, _state.Office.Vertical), member?.Name, preferences);
+            Strings.SignalTypeLabel(type, _state.Office.Vertical), requester?.Name, preferences);
     }
 
     private string? CurrentWorkstationRoomId()
