@@ -52,7 +52,7 @@ public sealed class QueuePanel : Panel
         if (!string.IsNullOrWhiteSpace(row.ContextText)) height += 18;
         if (!string.IsNullOrWhiteSpace(row.Signal.Note)) height += 18;
         // The extra 36 units give the action buttons their own line under the chips when a
-        // combined badge is shown; DrawRow moves the buttons down by the same 36 (see rowYOffset).
+        // combined badge is shown; DrawRow moves the buttons down by the same 36 (see buttonRowY).
         if (row.ShowActions && row.CombinedCount >= 2) height += 36;
         return height;
     }
@@ -167,7 +167,7 @@ public sealed class QueuePanel : Panel
             g.FillPath(shadow, path);
         using (var path = Theme.RoundedRect(card, Dpi.S(this, 13)))
         {
-            using (var card2 = new SolidBrush(Theme.Card)) g.FillPath(card2, path);
+            using (var fill = new SolidBrush(Theme.Card)) g.FillPath(fill, path);
             using var border = new System.Drawing.Pen(Theme.CardBorder, Dpi.Factor(this));
             g.DrawPath(border, path);
         }
@@ -246,12 +246,12 @@ public sealed class QueuePanel : Panel
 
         // The buttons share the chip line unless a combined badge is shown; then they move down by
         // the extra 36 units that RowHeight adds.
-        var rowYOffset = chipY + Dpi.S(this, row.CombinedCount >= 2 ? 36 : 0);
+        var buttonRowY = chipY + Dpi.S(this, row.CombinedCount >= 2 ? 36 : 0);
         if (row.SentActions)
         {
-            var done = new Rectangle(card.Right - Dpi.S(this, 86), rowYOffset + Dpi.S(this, 2), Dpi.S(this, 70), Dpi.S(this, 30));
+            var done = new Rectangle(card.Right - Dpi.S(this, 86), buttonRowY + Dpi.S(this, 2), Dpi.S(this, 70), Dpi.S(this, 30));
             // Cancel sits 8 units to the left of done: a gap of 104 minus a width of 96.
-            var cancel = new Rectangle(done.Left - Dpi.S(this, 104), rowYOffset + Dpi.S(this, 2), Dpi.S(this, 96), Dpi.S(this, 30));
+            var cancel = new Rectangle(done.Left - Dpi.S(this, 104), buttonRowY + Dpi.S(this, 2), Dpi.S(this, 96), Dpi.S(this, 30));
             DrawRowButton(g, cancel, Strings.Common_Cancel, Theme.StatusUrgent, filled: false, enabled: true);
             DrawRowButton(g, done, Strings.Common_Done, Theme.StatusDone, filled: true, enabled: true);
             _hitZones.Add((cancel, done, row.Signal.Id, row.Signal.Status, true));
@@ -259,13 +259,13 @@ public sealed class QueuePanel : Panel
         }
 
         var waiting = row.Signal.Status == "waiting";
-        var doneButton = new Rectangle(card.Right - Dpi.S(this, 50), rowYOffset + Dpi.S(this, 1), Dpi.S(this, 34), Dpi.S(this, 34));
+        var doneButton = new Rectangle(card.Right - Dpi.S(this, 50), buttonRowY + Dpi.S(this, 1), Dpi.S(this, 34), Dpi.S(this, 34));
         var waitingWidth = Dpi.S(this, 92);
         var waitingTextSize = TextRenderer.MeasureText(g, Strings.Common_OnMyWay, Theme.LabelFont, Size.Empty, textFlags);
         // The "on my way" button is at least 92 units wide and grows to fit longer localised text
         // plus 26 units of padding.
         var onMyWayWidth = Math.Max(waitingWidth, waitingTextSize.Width + Dpi.S(this, 26));
-        var waitingButton = new Rectangle(doneButton.Left - onMyWayWidth - Dpi.S(this, 8), rowYOffset + Dpi.S(this, 1), onMyWayWidth, Dpi.S(this, 34));
+        var waitingButton = new Rectangle(doneButton.Left - onMyWayWidth - Dpi.S(this, 8), buttonRowY + Dpi.S(this, 1), onMyWayWidth, Dpi.S(this, 34));
         if (waiting)
         {
             DrawRowButton(g, waitingButton, Strings.Common_OnMyWay, Theme.StatusAcknowledged, filled: true, enabled: true, capsule: true);
