@@ -45,7 +45,7 @@ public sealed class PairForm : Form
     /// once.
     /// </summary>
     private DateTime _lastQrAttempt = DateTime.MinValue;
-    private int _qrRetryAfterSeconds = 8;
+    private int _qrRetryAfterSeconds = QrRetrySeconds;
     // Notice shown in QR mode when an approved claim could not take a seat
     // because the office has reached its computer limit.
     private string? _qrNotice;
@@ -261,7 +261,7 @@ public sealed class PairForm : Form
 
     private TextBox MakeTextBox(int y, string value)
     {
-        var box = new TextBox
+        return new TextBox
         {
             Text = value,
             Font = Theme.BodyFont,
@@ -271,7 +271,6 @@ public sealed class PairForm : Form
             Location = Dpi.Pt(this, 16, y),
             Size = Dpi.Sz(this, FieldWidth, 26),
         };
-        return box;
     }
 
     protected override void OnShown(EventArgs e)
