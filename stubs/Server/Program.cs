@@ -1,5 +1,5 @@
 // Stub RalvoLio server: a small stand-in for the real RalvoLio server, which can't be had here.
-// It serves the wire contract of shared DESIGN.md for real, in memory, seeded from seed.json beside it
+// It serves the app's wire contract (src/Api) for real, in memory, seeded from seed.json beside it
 // (one office, its departments, members, rooms and signal types): pairing claims with QR PNGs, pairing
 // codes, device tokens, sign-in tickets, device state, signals, crash reports, and the SignalR hub at
 // /hubs/device that pushes each change to the office's connected devices. What a phone or the admin

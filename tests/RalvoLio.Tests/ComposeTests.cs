@@ -19,7 +19,7 @@ public class ComposeTests(StubServer server)
         var free = PickFreeType(popup, state, "room_hyg1");
         var gomez = Enumerable.Range(0, list.Items.Count).Single(i => list.Items[i].ToString()!.StartsWith("Maria Gomez"));
         list.SetItemChecked(gomez, true);
-        var note = "compose job " + Guid.NewGuid().ToString("N");
+        var note = "compose note " + Guid.NewGuid().ToString("N");
         // Shift+Tab from the list goes back into the empty note field, whose editor takes the keys.
         list.Focus();
         popup.SelectNextControl(list, false, true, true, true);

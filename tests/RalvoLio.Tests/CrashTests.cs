@@ -7,7 +7,7 @@ using RalvoLio.Windows.UI;
 
 namespace RalvoLio.Tests;
 
-/// <summary>Crash reporting with consent (job 9).</summary>
+/// <summary>Crash reporting with consent.</summary>
 [Collection("server")]
 public class CrashTests(StubServer server)
 {

@@ -5,7 +5,7 @@ using RalvoLio.Windows.UI;
 
 namespace RalvoLio.Tests;
 
-/// <summary>Pairing by code (job 3) and the live station in the tray (job 4).</summary>
+/// <summary>Pairing by code and the live station in the tray.</summary>
 [Collection("server")]
 public class PairingTests(StubServer server)
 {

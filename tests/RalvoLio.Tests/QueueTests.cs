@@ -8,7 +8,7 @@ using HitZone = (System.Drawing.Rectangle WaitingButton, System.Drawing.Rectangl
 
 namespace RalvoLio.Tests;
 
-/// <summary>The station's Received and Sent queues and their actions (job 5).</summary>
+/// <summary>The station's Received and Sent queues and their actions.</summary>
 [Collection("server")]
 public class QueueTests(StubServer server)
 {

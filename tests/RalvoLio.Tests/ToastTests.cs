@@ -6,7 +6,7 @@ using RalvoLio.Windows.Services;
 
 namespace RalvoLio.Tests;
 
-/// <summary>Toasts with quick actions (job 6), through the toast centre stand-in.</summary>
+/// <summary>Toasts with quick actions, through the toast centre stand-in.</summary>
 [Collection("server")]
 public class ToastTests(StubServer server)
 {

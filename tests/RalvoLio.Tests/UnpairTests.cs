@@ -7,7 +7,7 @@ using RalvoLio.Windows.UI;
 
 namespace RalvoLio.Tests;
 
-/// <summary>Unpair, a device revoked by the admin, and the sign-in scope (jobs 7 and 8).</summary>
+/// <summary>Unpair, a device revoked by the admin, and the sign-in scope.</summary>
 [Collection("server")]
 public class UnpairTests(StubServer server)
 {
